@@ -515,7 +515,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
                     OnAiReplySuccess,
                     SetOpenAiError,
                     "Local AI",
-                    requiresAuth: false);
+                    isOpenAiCloud: false);
             }
             else if (UseOllama)
             {
@@ -559,7 +559,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
                     OnAiReplySuccess,
                     SetOpenAiError,
                     "OpenAI",
-                    requiresAuth: true);
+                    isOpenAiCloud: true);
             }
 
             while (routine.MoveNext())

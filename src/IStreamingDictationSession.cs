@@ -1,0 +1,15 @@
+/// <summary>
+/// A streaming OS dictation session: live hypotheses, finished phrases, errors, and the stop completion.
+/// </summary>
+public interface IStreamingDictationSession : System.IDisposable
+{
+    bool IsRunning { get; }
+
+    void Start(
+        System.Action<string> onHypothesis,
+        System.Action<string, int> onPhraseResult,
+        System.Action<string, int> onError,
+        System.Action onStopComplete = null);
+
+    void Stop();
+}
