@@ -96,8 +96,8 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
         FlushUiJobs();
         MaybeFireDictationStallWatchdog();
         TickAiWaitStatus();
-        ProcessHotkeyRebindCapture();
         ProcessHotkeyActions();
+        ProcessHotkeyRebindCapture();
     }
 
     // Queues work (e.g. from dictation callbacks) to run on the main thread in Update.

@@ -177,7 +177,7 @@ public static class StandInServers
     {
         var request = await ReadChat(context);
         var model = (string)request["model"];
-        if (!OllamaModels.Contains(model.Contains(':') ? model : model + ":latest"))
+        if (!OllamaModels.Contains(model) && !OllamaModels.Contains(model + ":latest"))
         {
             await Json(context, 404, new { error = "model \"" + model + "\" not found, try pulling it first" });
             return;

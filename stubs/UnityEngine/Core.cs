@@ -481,6 +481,7 @@ namespace UnityEngine
         {
             IncludeFields = true,
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+            Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
         };
 
         public static string ToJson(object obj) => JsonSerializer.Serialize(obj, obj.GetType(), Options);
