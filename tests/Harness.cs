@@ -134,12 +134,18 @@ public abstract class OverlayTest : IDisposable
         Key(KeyCode.F10);
     }
 
-    /// <summary>Runs a routine to its end on a component of the scene, as the overlay runs its own.</summary>
-    protected void Run(IEnumerator routine, double seconds = 30)
+    /// <summary>Runs a routine to its end on a component of the scene; skipTime moves the clock on a frame at a time.</summary>
+    protected void Run(IEnumerator routine, double seconds = 30, bool skipTime = false)
     {
         var finished = false;
         Overlay.StartCoroutine(Then(routine, () => finished = true));
-        WaitUntil(() => finished, seconds, "routine to end");
+        WaitUntil(() => finished || (skipTime && Skip()), seconds, "routine to end");
+    }
+
+    private static bool Skip()
+    {
+        StandIn.SkipTime(0.25f);
+        return false;
     }
 
     private static IEnumerator Then(IEnumerator routine, Action after)
