@@ -126,6 +126,14 @@ public abstract class OverlayTest : IDisposable
         return lines.FindIndex(start, l => l.Contains(". " + kind + " ")) + 1;
     }
 
+    /// <summary>Types a message in the compose box, sends it and waits for the reply that gives it back.</summary>
+    protected void SendTyped(string text)
+    {
+        Type("TextArea", "Message to AI", text);
+        Click("Send");
+        WaitFor("You said: " + text + "\"");
+    }
+
     protected void Dictate(string words)
     {
         Key(KeyCode.F10);

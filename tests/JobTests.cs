@@ -68,9 +68,7 @@ public sealed class JobTests : OverlayTest
     {
         Open("sk-test");
         Key(KeyCode.S);
-        Type("TextArea", "Message to AI", "typed and clicked");
-        Click("Send");
-        WaitFor("You said: typed and clicked\"");
+        SendTyped("typed and clicked");
 
         Type("TextArea", "Message to AI", "typed and entered");
         StandIn.Enter();
@@ -170,9 +168,7 @@ public sealed class JobTests : OverlayTest
         Click("Concise");
         Key(KeyCode.F2);
         Key(KeyCode.S);
-        Type("TextArea", "Message to AI", "what is a B-tree");
-        Click("Send");
-        WaitFor("You said: what is a B-tree\"");
+        SendTyped("what is a B-tree");
         Assert.Contains("speaking coach", StandInServers.LastChatRequest);
     }
 
@@ -181,12 +177,9 @@ public sealed class JobTests : OverlayTest
     {
         Open("sk-test");
         Key(KeyCode.S);
-        Type("TextArea", "Message to AI", "first question");
-        Click("Send");
-        WaitFor("You said: first question\"");
-        Type("TextArea", "Message to AI", "second question");
-        Click("Send");
-        WaitFor("got 4 messages. You said: second question\"");
+        SendTyped("first question");
+        SendTyped("second question");
+        Assert.Contains("got 4 messages. You said: second question\"", ScreenText);
 
         Click("You: first question");
         Assert.Equal("You: first question", StandIn.Clipboard);
@@ -197,9 +190,8 @@ public sealed class JobTests : OverlayTest
         Assert.Contains("You: second question", File.ReadAllText(saved));
         Click("Clear session");
         WaitFor("No messages yet");
-        Type("TextArea", "Message to AI", "after clearing");
-        Click("Send");
-        WaitFor("got 2 messages. You said: after clearing\"");
+        SendTyped("after clearing");
+        Assert.Contains("got 2 messages. You said: after clearing\"", ScreenText);
     }
 
     [Fact]
@@ -227,9 +219,8 @@ public sealed class JobTests : OverlayTest
         Key(KeyCode.S);
         Key(KeyCode.F6);
         WaitFor("recording…");
-        Type("TextArea", "Message to AI", "which model");
-        Click("Send");
-        WaitFor("AI: Stand-in gpt-test-model got 2 messages.");
+        SendTyped("which model");
+        Assert.Contains("AI: Stand-in gpt-test-model got 2 messages.", ScreenText);
     }
 
     [Fact]

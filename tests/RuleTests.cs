@@ -250,9 +250,7 @@ public sealed class RuleTests : OverlayTest
         Key(KeyCode.S);
         foreach (var question in new[] { "one", "two", "three" })
         {
-            Type("TextArea", "Message to AI", question);
-            Click("Send");
-            WaitFor("You said: " + question + "\"");
+            SendTyped(question);
         }
 
         Assert.Contains("got 4 messages. You said: three\"", ScreenText);
