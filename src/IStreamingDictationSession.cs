@@ -3,8 +3,6 @@
 /// </summary>
 public interface IStreamingDictationSession : System.IDisposable
 {
-    bool IsRunning { get; }
-
     void Start(
         System.Action<string> onHypothesis,
         System.Action<string, int> onPhraseResult,

@@ -105,8 +105,8 @@ public sealed class RuleTests : OverlayTest
         string error = null;
         Run(OllamaChatPostProcessor.RunChatCoroutine(null, "llama3.2", null, null, "hi", 0, 0, null, null, e => error = e));
         Assert.StartsWith("Ollama model not found: \"llama3.2\". Run: ollama pull llama3.2", error);
-        Run(OllamaChatPostProcessor.RunChatWithScreenshotCoroutine(null, "llava", null, null, "hi", new byte[] { 1 }, 0, 0, null, null, e => error = e));
-        Assert.Equal("Ollama vision model not found: \"llava\". Run: ollama pull moondream", error);
+        Run(OllamaChatPostProcessor.RunChatWithScreenshotCoroutine(null, "bakllava", null, null, "hi", new byte[] { 1 }, 0, 0, null, null, e => error = e));
+        Assert.Equal("Ollama vision model not found: \"bakllava\". Run: ollama pull moondream", error);
         Run(OllamaChatPostProcessor.RunChatCoroutine("http://127.0.0.1:9", null, null, null, "hi", 0, 0, null, null, e => error = e));
         Assert.StartsWith("Cannot reach Ollama at http://127.0.0.1:9/api/chat. Is Ollama running?", error);
     }
