@@ -69,6 +69,7 @@ public sealed class JobTests : OverlayTest
         Open("sk-test");
         Key(KeyCode.S);
         SendTyped("typed and clicked");
+        Assert.Contains("\"max_completion_tokens\":256", StandInServers.LastChatRequest);
 
         Type("TextArea", "Message to AI", "typed and entered");
         StandIn.Enter();
