@@ -33,9 +33,16 @@ internal static class Program
         {
             if (lines.TryTake(out var command, FrameMilliseconds))
             {
-                if (!Run(command.Trim()))
+                try
                 {
-                    break;
+                    if (!Run(command.Trim()))
+                    {
+                        break;
+                    }
+                }
+                catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException)
+                {
+                    Console.WriteLine("Cannot read the command: " + command);
                 }
             }
 
