@@ -187,7 +187,7 @@ namespace UnityEngine
         {
             var picked = selected;
             var cells = texts.Select((t, i) => (i == selected ? "(*) " : "( ) ") + t);
-            var drawn = Draw("Grid", string.Join(" | ", cells));
+            var drawn = Draw("Grid", string.Join(" | ", cells), cells: texts);
             if (drawn.enabled && _clickTarget != null && Array.IndexOf(texts, _clickTarget) >= 0)
             {
                 picked = Array.IndexOf(texts, _clickTarget);
@@ -240,15 +240,11 @@ namespace UnityEngine
 
         private static string Quote(string text) => "\"" + (text ?? string.Empty).Replace("\n", "\\n") + "\"";
 
-        private static Drawn Draw(string kind, string text, string clickText = null)
+        private static Drawn Draw(string kind, string text, string clickText = null, string[] cells = null)
         {
-            var drawn = new Drawn { kind = kind, text = text, clickText = clickText ?? text, enabled = enabled, name = _nextControlName };
+            var drawn = new Drawn { kind = kind, text = text, clickText = clickText ?? text, cells = cells, enabled = enabled, name = _nextControlName };
             _nextControlName = null;
             Pass.Add(drawn);
-            if (kind == "Grid")
-            {
-                drawn.cells = text.Split(" | ").Select(c => c.Substring(4)).ToArray();
-            }
 
             var number = Pass.Count;
             if (!drawn.enabled)
@@ -279,7 +275,7 @@ namespace UnityEngine
         private sealed class Drawn
         {
             public string kind, text, clickText, name, typed;
-            public string[] cells = Array.Empty<string>();
+            public string[] cells;
             public bool enabled, clicked;
             public float? slid;
         }
