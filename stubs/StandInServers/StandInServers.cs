@@ -20,6 +20,18 @@ public static class StandInServers
     public const int DefaultOllamaPort = 11434;
     private const int GgufBytes = 3 * 1048576;
 
+    private static readonly Lazy<byte[]> GgufFile = new Lazy<byte[]>(() =>
+    {
+        var file = new byte[GgufBytes];
+        Encoding.ASCII.GetBytes("GGUF").CopyTo(file, 0);
+        for (var i = 4; i < file.Length; i++)
+        {
+            file[i] = (byte)(i % 251);
+        }
+
+        return file;
+    });
+
     private static readonly List<string> OllamaModels = new List<string> { "phi3:mini", "moondream" };
 
     /// <summary>The body of the last chat request that any role received.</summary>
@@ -35,9 +47,10 @@ public static class StandInServers
         }
         else
         {
-            Start(args.Length > 0 ? int.Parse(args[0]) : DefaultOutsidePort, args.Length > 1 ? int.Parse(args[1]) : DefaultOllamaPort);
-            Console.WriteLine("Stand-in servers: outside addresses on http://127.0.0.1:" + (args.Length > 0 ? args[0] : DefaultOutsidePort.ToString())
-                + ", Ollama on http://127.0.0.1:" + (args.Length > 1 ? args[1] : DefaultOllamaPort.ToString()));
+            var outsidePort = args.Length > 0 ? int.Parse(args[0]) : DefaultOutsidePort;
+            var ollamaPort = args.Length > 1 ? int.Parse(args[1]) : DefaultOllamaPort;
+            Start(outsidePort, ollamaPort);
+            Console.WriteLine("Stand-in servers: outside addresses on http://127.0.0.1:" + outsidePort + ", Ollama on http://127.0.0.1:" + ollamaPort);
         }
 
         Thread.Sleep(Timeout.Infinite);
@@ -271,13 +284,7 @@ public static class StandInServers
     // A few MiB; honours "Range: bytes=N-" with 206, and 416 past the end.
     private static async Task Gguf(HttpListenerContext context)
     {
-        var file = new byte[GgufBytes];
-        Encoding.ASCII.GetBytes("GGUF").CopyTo(file, 0);
-        for (var i = 4; i < file.Length; i++)
-        {
-            file[i] = (byte)(i % 251);
-        }
-
+        var file = GgufFile.Value;
         var range = context.Request.Headers["Range"];
         if (range == null)
         {
