@@ -147,13 +147,15 @@ public abstract class OverlayTest : IDisposable
     {
         var finished = false;
         Overlay.StartCoroutine(Then(routine, () => finished = true));
-        WaitUntil(() => finished || (skipTime && Skip()), seconds, "routine to end");
-    }
+        WaitUntil(() =>
+        {
+            if (skipTime)
+            {
+                StandIn.SkipTime(0.25f);
+            }
 
-    private static bool Skip()
-    {
-        StandIn.SkipTime(0.25f);
-        return false;
+            return finished;
+        }, seconds, "routine to end");
     }
 
     private static IEnumerator Then(IEnumerator routine, Action after)
