@@ -229,6 +229,8 @@ public sealed class JobTests : OverlayTest
     {
         Open();
         Key(KeyCode.F2);
+        Click("Verify");
+        WaitFor("Plan status: Paste your license key first (from your purchase email).");
         Type("TextField", "License key (from your purchase email):", "abcd-efgh");
         Click("Verify");
         WaitFor("Plan status: License key not recognised.");

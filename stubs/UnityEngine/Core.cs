@@ -77,7 +77,7 @@ namespace UnityEngine
             var coroutine = new Coroutine(this, routine);
             StandIn.Coroutines.Add(coroutine);
             coroutine.Step();
-            return coroutine;
+            return coroutine.done ? null : coroutine;
         }
 
         public void StopCoroutine(Coroutine routine)
