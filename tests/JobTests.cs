@@ -200,8 +200,7 @@ public sealed class JobTests : OverlayTest
     {
         Open();
         Key(KeyCode.F2);
-        StandIn.Click("F10");
-        Frames(2);
+        Click("F10");
         WaitFor("Press a key… (Esc cancel)");
         Key(KeyCode.F6);
         WaitFor("Hotkey set: F6");

@@ -185,15 +185,15 @@ namespace UnityEngine
 
         public static int SelectionGrid(Rect position, int selected, string[] texts, int xCount)
         {
-            var picked = selected;
             var cells = texts.Select((t, i) => (i == selected ? "(*) " : "( ) ") + t);
             var drawn = Draw("Grid", string.Join(" | ", cells), cells: texts);
-            if (drawn.enabled && _clickTarget != null && Array.IndexOf(texts, _clickTarget) >= 0)
+            var picked = _clickTarget == null ? -1 : Array.IndexOf(texts, _clickTarget);
+            if (!drawn.enabled || picked < 0)
             {
-                picked = Array.IndexOf(texts, _clickTarget);
-                _clickTarget = null;
+                return selected;
             }
 
+            _clickTarget = null;
             return picked;
         }
 
