@@ -826,6 +826,13 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
             {
                 return true;
             }
+
+            return false;
+        }
+
+        if (_hideOverlayWhileSharing)
+        {
+            return false;
         }
 
         if (_settingsOpen)

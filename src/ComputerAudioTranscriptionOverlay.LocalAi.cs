@@ -49,7 +49,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
 
         _unitySetupServerPath = localAiModelSetup.ResolveServerFullPath();
         _unitySetupModelPath = localAiModelSetup.ResolveModelFullPath();
-        if (!string.IsNullOrEmpty(_unitySetupModelPath))
+        if (localAiModelSetup.HasModelOnDisk())
         {
             _localModelFile = System.IO.Path.GetFileName(_unitySetupModelPath);
         }

@@ -197,7 +197,8 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
             return;
         }
 
-        if (PlayerPrefs.GetInt("Transcription_ChatProvider", ProviderBuiltInLocal) == ProviderBuiltInLocal)
+        if (PlayerPrefs.HasKey("Transcription_ChatProvider")
+            && PlayerPrefs.GetInt("Transcription_ChatProvider", ProviderBuiltInLocal) == ProviderBuiltInLocal)
         {
             PlayerPrefs.SetInt("Transcription_ChatProvider", ProviderOllama);
         }
@@ -252,6 +253,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
         }
 
         _openAiBusy = false;
+        _aiRequestIsScreenshot = false;
     }
 
     /// <summary>Updates _status each frame while a request is in flight so the UI shows elapsed seconds.</summary>
@@ -936,6 +938,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
             _aiRequestIsScreenshot = false;
             _openAiBusy = false;
             _openAiCoroutine = null;
+            EnqueueUi(QaSendQueuedIfAny);
         }
     }
 

@@ -140,6 +140,7 @@ public static class LlamaServerLauncher
         }
 
         onError?.Invoke("Local AI engine timed out while loading. Try a smaller model or set GPU layers to 0.");
+        Stop();
     }
 
     private static IEnumerator PingCoroutine(int port, Action<bool> onResult)

@@ -106,6 +106,12 @@ public static class LocalGgufDownloader
             else
             {
                 lastError = req.error;
+                if (req.result == UnityWebRequest.Result.ProtocolError)
+                {
+                    // The error page is no model data: cut it off so the next attempt resumes from the good bytes.
+                    using var partial = File.OpenWrite(tmp);
+                    partial.SetLength(existing);
+                }
             }
 
             if (restart)

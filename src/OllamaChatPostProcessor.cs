@@ -475,9 +475,10 @@ public static class OllamaModelManager
             yield break;
         }
 
-        // Success is also reported when no success marker was found, provided the HTTP request
-        // itself succeeded.
-        onSuccess?.Invoke();
+        // Without a success marker the pull failed although the HTTP request itself succeeded:
+        // Ollama then ends the stream with an error line.
+        var lines = text.Trim().Split('\n');
+        onError?.Invoke("Model download failed: " + lines[lines.Length - 1].Trim());
     }
 
     /// <summary>
@@ -516,7 +517,7 @@ public static class OllamaModelManager
                 continue;
             }
 
-            if (progress == null)
+            if (progress == null || !string.IsNullOrWhiteSpace(progress.error))
                 continue;
 
             var status = progress.status ?? "Downloading…";
@@ -580,6 +581,7 @@ public static class OllamaModelManager
     private class PullProgressDto
     {
         public string status;
+        public string error;
         public long completed;
         public long total;
     }

@@ -276,7 +276,10 @@ public sealed class JobTests : OverlayTest
         Assert.True(Window.ExtraScreenPointIsOverUnityContent(centre));
         Assert.False(Window.ExtraScreenPointIsOverUnityContent(new Vector2(5f, 1075f)));
 
+        // A draft keeps the mini panel's content, but the settings panel draws alone.
+        Type("TextArea", "Message to AI", "draft");
         Key(KeyCode.F2);
+        Assert.False(Window.ExtraScreenPointIsOverUnityContent(new Vector2(20f, 180f)));
         Click("Hide this window from screen capture / recording (visible only to you)");
         WaitFor("Could not exclude from capture (needs Windows 10 2004+).");
     }

@@ -109,6 +109,15 @@ public sealed class RuleTests : OverlayTest
         Assert.Equal("Ollama vision model not found: \"bakllava\". Run: ollama pull moondream", error);
         Run(OllamaChatPostProcessor.RunChatCoroutine("http://127.0.0.1:9", null, null, null, "hi", 0, 0, null, null, e => error = e));
         Assert.StartsWith("Cannot reach Ollama at http://127.0.0.1:9/api/chat. Is Ollama running?", error);
+
+        const string unknown = "{\"error\":\"pull model manifest: file does not exist\"}";
+        using var pullFails = new TestServer((_, n) => (200, Text("{\"status\":\"pulling manifest\"}\n" + unknown + "\n")));
+        var statuses = new System.Collections.Generic.List<string>();
+        var pulled = false;
+        Run(OllamaModelManager.PullModelCoroutine(pullFails.Url, "nosuch", (_, s) => statuses.Add(s), () => pulled = true, e => error = e));
+        Assert.False(pulled);
+        Assert.Equal("Model download failed: " + unknown, error);
+        Assert.DoesNotContain("Downloading…", statuses);
     }
 
     [Fact]
@@ -181,6 +190,17 @@ public sealed class RuleTests : OverlayTest
 
         Assert.Equal("Model download looks incomplete (file too small).", error);
         Assert.False(File.Exists(path) || File.Exists(path + ".download"));
+
+        // An error page is not kept as model data to resume from.
+        var model = Enumerable.Range(0, 2 * 1048576).Select(i => (byte)i).ToArray();
+        using (var failsOnce = new TestServer((request, n) => n == 1 ? (503, Text("Service Unavailable"))
+            : request.Headers["Range"] is string range ? (206, model[int.Parse(range[6..^1])..]) : (200, model)))
+        {
+            entry.DownloadUrl = failsOnce.Url + "/test.gguf";
+            Run(LocalGgufDownloader.DownloadCoroutine(entry, null, null, e => error = e), skipTime: true);
+        }
+
+        Assert.Equal(model, File.ReadAllBytes(path));
     }
 
     [Fact]
@@ -271,6 +291,7 @@ public sealed class RuleTests : OverlayTest
         Reopen();
         Key(KeyCode.S);
         Assert.Empty(StandIn.Screen);
+        Assert.False(Window.ExtraScreenPointIsOverUnityContent(new Vector2(960f, 540f)));
         Key(KeyCode.F2);
         Assert.Contains("Slider \"0.50\"", ScreenText);
         Assert.Contains("Label \"12 pt\"", ScreenText);
