@@ -419,7 +419,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
             _desktopOverlay = FindFirstObjectByType<WindowsTransparentDesktopOverlay>();
         }
 
-        _desktopOverlay?.SetForceUnityMouseInteraction(_settingsOpen || _aiConfigOpen);
+        _desktopOverlay?.SetForceUnityMouseInteraction((_settingsOpen && !_hideOverlayWhileSharing) || _aiConfigOpen);
     }
 
     private void ToggleRecording()
