@@ -49,7 +49,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
 
         _unitySetupServerPath = localAiModelSetup.ResolveServerFullPath();
         _unitySetupModelPath = localAiModelSetup.ResolveModelFullPath();
-        if (localAiModelSetup.HasModelOnDisk())
+        if (System.IO.File.Exists(_unitySetupModelPath))
         {
             _localModelFile = System.IO.Path.GetFileName(_unitySetupModelPath);
         }
