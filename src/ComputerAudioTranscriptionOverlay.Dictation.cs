@@ -540,7 +540,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
             StartPostTranscriptToOpenAi();
         }
 
-        if (_sendComposeKey != KeyCode.None && Input.GetKeyDown(_sendComposeKey) && _settingsOpen)
+        if (_sendComposeKey != KeyCode.None && Input.GetKeyDown(_sendComposeKey) && _mainPanelOpen)
         {
             StartPostComposeToAi();
         }
@@ -562,13 +562,13 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
 
         if (_mainPanelKey != KeyCode.None && Input.GetKeyDown(_mainPanelKey))
         {
-            if (!_settingsOpen)
+            if (!_mainPanelOpen)
             {
-                SetSettingsPanelOpen(true);
+                SetMainPanelOpen(true);
             }
             else if (GUIUtility.keyboardControl == 0)
             {
-                SetSettingsPanelOpen(false);
+                SetMainPanelOpen(false);
             }
         }
 

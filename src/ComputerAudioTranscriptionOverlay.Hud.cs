@@ -10,7 +10,7 @@ using UnityEngine.Networking;
 public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
 {
     // HUD layout (IMGUI uses top-left origin; panels are bottom-anchored).
-    private const float SettingsPanelWidth = 560f;
+    private const float MainPanelWidth = 560f;
     private const float HudPad = 8f;
     private const float MiniHudHeight = 280f;
     private const float ComposePanelHeight = 58f;
@@ -253,7 +253,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
             return;
         }
 
-        if (_settingsOpen)
+        if (_mainPanelOpen)
         {
             DrawMainPanel(centered: true);
             return;
@@ -274,14 +274,14 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
 
         if (centered)
         {
-            panelW = SettingsPanelWidth;
+            panelW = MainPanelWidth;
             panelH = Screen.height * 0.78f;
             x = (Screen.width - panelW) * 0.5f;
             y = (Screen.height - panelH) * 0.5f;
         }
         else
         {
-            panelW = Mathf.Clamp(Screen.width * 0.44f, MiniHudHeight, SettingsPanelWidth);
+            panelW = Mathf.Clamp(Screen.width * 0.44f, MiniHudHeight, MainPanelWidth);
             panelH = MiniHudHeight;
             x = HudPad;
             y = Screen.height - panelH - settingsButtonMargin.y - HudPad;
@@ -835,9 +835,9 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
             return false;
         }
 
-        if (_settingsOpen)
+        if (_mainPanelOpen)
         {
-            var panelW = SettingsPanelWidth;
+            var panelW = MainPanelWidth;
             var panelH = Screen.height * 0.78f;
             var mx = (Screen.width - panelW) * 0.5f;
             var my = (Screen.height - panelH) * 0.5f;
@@ -848,7 +848,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
         }
         else if (HasOverlayContent())
         {
-            var panelW = Mathf.Clamp(Screen.width * 0.44f, MiniHudHeight, SettingsPanelWidth);
+            var panelW = Mathf.Clamp(Screen.width * 0.44f, MiniHudHeight, MainPanelWidth);
             var panelH = MiniHudHeight;
             var mx = HudPad;
             var my = Screen.height - panelH - settingsButtonMargin.y - HudPad;

@@ -10,7 +10,7 @@ using UnityEngine.Networking;
 #if UNITY_EDITOR || UNITY_STANDALONE_WIN
 public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
 {
-    private bool _settingsOpen;
+    private bool _mainPanelOpen;
 
     private bool _hideOverlayWhileSharing;
 
@@ -361,14 +361,14 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
         _imguiChromeHitDelegate = null;
     }
 
-    private void SetSettingsPanelOpen(bool open)
+    private void SetMainPanelOpen(bool open)
     {
-        if (_settingsOpen == open)
+        if (_mainPanelOpen == open)
         {
             return;
         }
 
-        _settingsOpen = open;
+        _mainPanelOpen = open;
         if (open)
         {
             _aiConfigOpen = false;
@@ -387,7 +387,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
         _hideOverlayWhileSharing = hide;
         if (hide)
         {
-            SetSettingsPanelOpen(false);
+            SetMainPanelOpen(false);
         }
 
         _status = hide
@@ -406,7 +406,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
         _aiConfigOpen = open;
         if (open)
         {
-            _settingsOpen = false;
+            _mainPanelOpen = false;
         }
 
         RefreshPanelMouseInteraction();
@@ -419,7 +419,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
             _desktopOverlay = FindFirstObjectByType<WindowsTransparentDesktopOverlay>();
         }
 
-        _desktopOverlay?.SetForceUnityMouseInteraction((_settingsOpen && !_hideOverlayWhileSharing) || _aiConfigOpen);
+        _desktopOverlay?.SetForceUnityMouseInteraction((_mainPanelOpen && !_hideOverlayWhileSharing) || _aiConfigOpen);
     }
 
     private void ToggleRecording()
@@ -456,7 +456,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
         if (!TryValidateForRecording(out var message))
         {
             _status = message;
-            SetSettingsPanelOpen(true);
+            SetMainPanelOpen(true);
             return;
         }
 
