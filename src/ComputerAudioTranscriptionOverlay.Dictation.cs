@@ -137,7 +137,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
             return;
         }
 
-        AppendLiveTranscriptInstance(_dictationHypothesis);
+        AppendLiveTranscript(_dictationHypothesis);
         _dictationHypothesis = string.Empty;
     }
 

@@ -660,10 +660,9 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
         {
             // Already-sent speech: ask about its most recent part.
             var full = (_transcript ?? string.Empty).Trim();
-            var tailLength = Mathf.Min(full.Length, QaManualTailChars);
             buffered = full.Length <= QaManualTailChars
                 ? full
-                : full.Substring(full.Length - tailLength);
+                : full.Substring(full.Length - QaManualTailChars);
         }
 
         if (string.IsNullOrWhiteSpace(buffered))
@@ -1262,32 +1261,32 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
         var messages = new System.Collections.Generic.List<ChatApiMessage>();
         SessionChatMessage pendingUser = null;
 
-        foreach (var session in _sessionMessages)
+        foreach (var msg in _sessionMessages)
         {
-            if (session.role == SessionMessageRole.SystemNote || session.isStreaming)
+            if (msg.role == SessionMessageRole.SystemNote || msg.isStreaming)
             {
                 continue;
             }
 
-            if (session.role == SessionMessageRole.User)
+            if (msg.role == SessionMessageRole.User)
             {
-                pendingUser = session;
+                pendingUser = msg;
                 continue;
             }
 
-            if (session.role != SessionMessageRole.Assistant || pendingUser == null)
+            if (msg.role != SessionMessageRole.Assistant || pendingUser == null)
             {
                 continue;
             }
 
-            if (string.IsNullOrWhiteSpace(session.text) || string.IsNullOrWhiteSpace(pendingUser.text))
+            if (string.IsNullOrWhiteSpace(msg.text) || string.IsNullOrWhiteSpace(pendingUser.text))
             {
                 pendingUser = null;
                 continue;
             }
 
             messages.Add(new ChatApiMessage("user", pendingUser.text));
-            messages.Add(new ChatApiMessage("assistant", session.text));
+            messages.Add(new ChatApiMessage("assistant", msg.text));
             pendingUser = null;
         }
 

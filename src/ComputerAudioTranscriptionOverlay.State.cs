@@ -227,7 +227,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
 
                     MarkDictationReceivedEvent();
                     _dictationHypothesis = string.Empty;
-                    AppendLiveTranscriptInstance(phrase);
+                    AppendLiveTranscript(phrase);
                     _status = "Listening (Windows dictation)…";
                     OnDictationPhraseCommitted(phrase);
                 }),
@@ -473,7 +473,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
         TryStopOsStreaming();
     }
 
-    private void AppendLiveTranscriptInstance(string text)
+    private void AppendLiveTranscript(string text)
     {
         if (string.IsNullOrWhiteSpace(text))
         {

@@ -88,8 +88,8 @@ public static class OllamaChatPostProcessor
 
         if (req.result != UnityWebRequest.Result.Success)
         {
-            var body2 = req.downloadHandler != null ? req.downloadHandler.text : string.Empty;
-            onError?.Invoke(FormatFailure(req.responseCode, req.error, body2, endpoint, mdl));
+            var bodyErr = req.downloadHandler != null ? req.downloadHandler.text : string.Empty;
+            onError?.Invoke(FormatFailure(req.responseCode, req.error, bodyErr, endpoint, mdl));
             yield break;
         }
 

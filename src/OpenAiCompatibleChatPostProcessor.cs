@@ -115,20 +115,20 @@ public static class OpenAiCompatibleChatPostProcessor
 
         // A blank model name is sent as "local", and a non-positive token cap becomes 256, so the
         // request body never carries an empty model or a zero limit.
-        string m = string.IsNullOrWhiteSpace(model) ? "local" : model.Trim();
+        string modelName = string.IsNullOrWhiteSpace(model) ? "local" : model.Trim();
         int capTokens = maxTokens > 0 ? maxTokens : 256;
 
         string json = isOpenAiCloud
             ? JsonUtility.ToJson(new OpenAiChatRequestDto
             {
-                model = m,
+                model = modelName,
                 messages = messages,
                 stream = true,
                 max_completion_tokens = capTokens
             })
             : JsonUtility.ToJson(new ChatRequestDto
             {
-                model = m,
+                model = modelName,
                 messages = messages,
                 stream = true,
                 max_tokens = capTokens

@@ -86,8 +86,7 @@ public sealed class UnityWindowsDictationStreamingSession : IStreamingDictationS
 
     private void OnResult(string text, ConfidenceLevel confidence)
     {
-        int level = (int)confidence;
-        _onPhraseResult?.Invoke(text ?? string.Empty, level);
+        _onPhraseResult?.Invoke(text ?? string.Empty, (int)confidence);
     }
 
     private void OnComplete(DictationCompletionCause cause)

@@ -62,7 +62,7 @@ public static class TranscriptionHotkeys
         }
 
         return key >= KeyCode.Alpha0 && key <= KeyCode.Alpha9
-            ? ((int)(key - KeyCode.Alpha0)).ToString()
+            ? (key - KeyCode.Alpha0).ToString()
             : key.ToString();
     }
 }
