@@ -21,9 +21,9 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
 
     private Coroutine _modelDownloadCoroutine;
 
-    private string _localModelFile = "qwen2.5-0.5b-instruct-q4_k_m.gguf";
+    private string _localModelFile = LocalAiEnginePaths.DefaultModelFile;
 
-    private string _localAiPortInput = "8765";
+    private string _localAiPortInput = LocalAiEnginePaths.DefaultPort.ToString();
 
     private string _localGpuLayersInput = "0";
 
@@ -97,8 +97,8 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
     {
         if (!UsesUnityModelSetup)
         {
-            _localModelFile = PlayerPrefs.GetString("Transcription_LocalAiModelFile", "qwen2.5-0.5b-instruct-q4_k_m.gguf");
-            _localAiPortInput = PlayerPrefs.GetInt("Transcription_LocalAiPort", 8765).ToString();
+            _localModelFile = PlayerPrefs.GetString("Transcription_LocalAiModelFile", LocalAiEnginePaths.DefaultModelFile);
+            _localAiPortInput = PlayerPrefs.GetInt("Transcription_LocalAiPort", LocalAiEnginePaths.DefaultPort).ToString();
             _localGpuLayersInput = PlayerPrefs.GetInt("Transcription_LocalAiGpuLayers", 0).ToString();
         }
 
@@ -254,12 +254,12 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
     {
         if (UsesUnityModelSetup && localAiModelSetup != null)
         {
-            return localAiModelSetup.port <= 0 ? 8765 : localAiModelSetup.port;
+            return localAiModelSetup.port <= 0 ? LocalAiEnginePaths.DefaultPort : localAiModelSetup.port;
         }
 
         return int.TryParse(_localAiPortInput.Trim(), out var port) && port > 0
             ? port
-            : 8765;
+            : LocalAiEnginePaths.DefaultPort;
     }
 
     private int GetLocalGpuLayers()

@@ -40,11 +40,11 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
 
     private string _openAiModelInput = "gpt-4o-mini";
 
-    private string _ollamaBaseUrlInput = "http://localhost:11434";
+    private string _ollamaBaseUrlInput = OllamaChatPostProcessor.DefaultBaseUrl;
 
-    private string _ollamaModelInput = "phi3:mini";
+    private string _ollamaModelInput = OllamaChatPostProcessor.DefaultModel;
 
-    private string _ollamaMaxTokensInput = "256";
+    private string _ollamaMaxTokensInput = OllamaChatPostProcessor.DefaultMaxTokens.ToString();
 
     private string _chatGptReply = string.Empty;
 
@@ -54,7 +54,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
 
     private ChatApiMessage[] _aiRequestPriorMessages = Array.Empty<ChatApiMessage>();
 
-    private string _ollamaVisionModelInput = "moondream";
+    private string _ollamaVisionModelInput = OllamaChatPostProcessor.DefaultVisionModel;
 
     private bool _screenshotIncludeTranscript = true;
 
@@ -175,9 +175,9 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
         _openAiSystemPromptInput = PlayerPrefs.GetString("Transcription_OpenAiChatSystemPrompt", DefaultChatSystemPrompt);
         _aiWarmupContextInput = PlayerPrefs.GetString("Transcription_AiWarmupContext", string.Empty);
         _openAiModelInput = PlayerPrefs.GetString("Transcription_OpenAiChatModel", "gpt-4o-mini");
-        _ollamaBaseUrlInput = PlayerPrefs.GetString("Transcription_OllamaBaseUrl", "http://localhost:11434");
-        _ollamaModelInput = PlayerPrefs.GetString("Transcription_OllamaModel", "phi3:mini");
-        _ollamaMaxTokensInput = PlayerPrefs.GetInt("Transcription_OllamaMaxTokens", 256).ToString();
+        _ollamaBaseUrlInput = PlayerPrefs.GetString("Transcription_OllamaBaseUrl", OllamaChatPostProcessor.DefaultBaseUrl);
+        _ollamaModelInput = PlayerPrefs.GetString("Transcription_OllamaModel", OllamaChatPostProcessor.DefaultModel);
+        _ollamaMaxTokensInput = PlayerPrefs.GetInt("Transcription_OllamaMaxTokens", OllamaChatPostProcessor.DefaultMaxTokens).ToString();
         _chatGptReply = PlayerPrefs.GetString("Transcription_OpenAiChatLastReply", string.Empty);
 
         if (!_subscriptionActive)
@@ -458,7 +458,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
 
     private int GetMaxReplyTokens()
     {
-        return int.TryParse(_ollamaMaxTokensInput.Trim(), out var n) && n > 0 ? n : 256;
+        return int.TryParse(_ollamaMaxTokensInput.Trim(), out var n) && n > 0 ? n : OllamaChatPostProcessor.DefaultMaxTokens;
     }
 
     private IEnumerator PostTranscriptToAiRoutine()
@@ -521,8 +521,8 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
             }
             else if (UseOllama)
             {
-                var baseUrl = string.IsNullOrWhiteSpace(_ollamaBaseUrlInput) ? "http://localhost:11434" : _ollamaBaseUrlInput.Trim();
-                var model = string.IsNullOrWhiteSpace(_ollamaModelInput) ? "phi3:mini" : _ollamaModelInput.Trim();
+                var baseUrl = string.IsNullOrWhiteSpace(_ollamaBaseUrlInput) ? OllamaChatPostProcessor.DefaultBaseUrl : _ollamaBaseUrlInput.Trim();
+                var model = string.IsNullOrWhiteSpace(_ollamaModelInput) ? OllamaChatPostProcessor.DefaultModel : _ollamaModelInput.Trim();
                 routine = OllamaChatPostProcessor.RunChatCoroutine(
                     baseUrl,
                     model,
@@ -530,7 +530,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
                     _aiRequestPriorMessages,
                     userText,
                     maxTok,
-                    2048,
+                    OllamaChatPostProcessor.DefaultContextTokens,
                     partial =>
                     {
                         _chatGptReply = partial ?? string.Empty;
@@ -848,7 +848,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
 
     private void LoadScreenshotPrefs()
     {
-        _ollamaVisionModelInput = PlayerPrefs.GetString("Transcription_OllamaVisionModel", "moondream");
+        _ollamaVisionModelInput = PlayerPrefs.GetString("Transcription_OllamaVisionModel", OllamaChatPostProcessor.DefaultVisionModel);
         _screenshotIncludeTranscript = PlayerPrefs.GetInt("Transcription_ScreenshotIncludeTranscript", 1) != 0;
     }
 
@@ -871,7 +871,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
 
             yield return new WaitForEndOfFrame();
 
-            var png = GameViewScreenshotUtility.CaptureGameViewPng(1024);
+            var png = GameViewScreenshotUtility.CaptureGameViewPng(GameViewScreenshotUtility.DefaultMaxDimension);
             if (png == null || png.Length == 0)
             {
                 SetOpenAiError("Screenshot capture failed.");
@@ -887,11 +887,11 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
             BeginSessionAssistantMessage();
 
             _status = "Sending screenshot to Ollama vision… 0s";
-            var baseUrl = string.IsNullOrWhiteSpace(_ollamaBaseUrlInput) ? "http://localhost:11434" : _ollamaBaseUrlInput.Trim();
-            var visionModel = string.IsNullOrWhiteSpace(_ollamaVisionModelInput) ? "moondream" : _ollamaVisionModelInput.Trim();
+            var baseUrl = string.IsNullOrWhiteSpace(_ollamaBaseUrlInput) ? OllamaChatPostProcessor.DefaultBaseUrl : _ollamaBaseUrlInput.Trim();
+            var visionModel = string.IsNullOrWhiteSpace(_ollamaVisionModelInput) ? OllamaChatPostProcessor.DefaultVisionModel : _ollamaVisionModelInput.Trim();
             if (!int.TryParse(_ollamaMaxTokensInput.Trim(), out var maxTok) || maxTok <= 0)
             {
-                maxTok = 256;
+                maxTok = OllamaChatPostProcessor.DefaultMaxTokens;
             }
 
             var sys = BuildEffectiveSystemPrompt("Describe what you see in the screenshot. Be concise and useful.");
@@ -909,7 +909,7 @@ public sealed partial class ComputerAudioTranscriptionOverlay : MonoBehaviour
                 userNote,
                 png,
                 maxTok,
-                2048,
+                OllamaChatPostProcessor.DefaultContextTokens,
                 partial =>
                 {
                     _chatGptReply = partial ?? string.Empty;

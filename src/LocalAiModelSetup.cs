@@ -14,7 +14,7 @@ using UnityEngine;
 public class LocalAiModelSetup : ScriptableObject
 {
     private const string DefaultServerRelative = "LocalAi/llama-server.exe";
-    private const string DefaultModelRelative = "LocalAi/Models/qwen2.5-0.5b-instruct-q4_k_m.gguf";
+    private const string DefaultModelRelative = "LocalAi/Models/" + LocalAiEnginePaths.DefaultModelFile;
 
     [Header("Files bundled with the player (relative to StreamingAssets)")]
     [Tooltip("e.g. LocalAi/llama-server.exe — copy from a llama.cpp Windows release.")]
@@ -24,7 +24,7 @@ public class LocalAiModelSetup : ScriptableObject
     public string modelRelativePath = DefaultModelRelative;
 
     [Header("Runtime")]
-    public int port = 8765;
+    public int port = LocalAiEnginePaths.DefaultPort;
 
     [Tooltip("0 = CPU only. Raise if you have a GPU build of llama-server with CUDA/Vulkan.")]
     public int gpuLayers = 0;

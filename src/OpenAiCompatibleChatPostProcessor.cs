@@ -104,7 +104,7 @@ public static class OpenAiCompatibleChatPostProcessor
 
         // Empty base URL falls back to the local default server.
         string root = string.IsNullOrWhiteSpace(baseUrl)
-            ? "http://127.0.0.1:8765"
+            ? "http://127.0.0.1:" + LocalAiEnginePaths.DefaultPort
             : baseUrl.Trim().TrimEnd('/');
         string endpoint = root.EndsWith("/v1/chat/completions", StringComparison.OrdinalIgnoreCase)
             ? root
